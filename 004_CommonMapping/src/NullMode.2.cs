@@ -1,0 +1,7 @@
+namespace Common.Mapping;
+
+public enum NullMode {
+    Auto,
+    Ignore,
+    Overwrite,
+}

@@ -1,0 +1,6 @@
+namespace Common.Mapping;
+
+/// <summary>
+/// Controls how null source values are handled.
+/// </summary>
+public enum NullMode { Auto, Ignore, Overwrite }
