@@ -1,7 +1,0 @@
-namespace Common.Mapping;
-
-public enum NullMode {
-    Auto,
-    Ignore,
-    Overwrite,
-}
