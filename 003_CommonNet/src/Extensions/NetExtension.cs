@@ -7,7 +7,7 @@ namespace Common.Net.Extensions;
 public static class NetExtension
 {
     internal static void Notify<THandler, TState>(
-        THandler? handlers,
+        this THandler? handlers,
         TState state,
         Action<THandler, TState> invoke)
         where THandler : Delegate
