@@ -122,7 +122,7 @@ public static class PageExtension
 
         long skipCount = (long)(pageNumber - 1) * pageSize;
         if (skipCount >= totalCount)
-            return CreatePage(pageNumber, pageSize, totalCount, []);
+            return CreatePage<T>(pageNumber, pageSize, totalCount, []);
 
         var dataPage = source
             .Skip((int)skipCount)
@@ -154,7 +154,7 @@ public static class PageExtension
 
         long skipCount = (long)(pageNumber - 1) * pageSize;
         if (skipCount >= totalCount)
-            return CreatePage(pageNumber, pageSize, totalCount, []);
+            return CreatePage<T>(pageNumber, pageSize, totalCount, []);
 
         var dataPage = await source
             .Skip((int)skipCount)
