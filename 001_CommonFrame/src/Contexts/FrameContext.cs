@@ -1,4 +1,4 @@
-using Common.Service.Attributes;
+using Common.Frame.Entities.Frame;
 using Common.Service.Contexts;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -15,6 +15,11 @@ namespace Common.Frame.Contexts
         /// ServiceProvider
         /// </summary>
         public IServiceProvider ServiceProvider { get; }
+
+        /// <summary>
+        /// 通知读者
+        /// </summary>
+        public DbSet<UserNoticeEntity> NoticeUsers => Set<UserNoticeEntity>();
 
         /// <summary>
         /// FrameContext

@@ -10,6 +10,8 @@ using System.Data.Common;
 using FluentValidation;
 using System.Security.Claims;
 using Common.Service.Entities;
+using Common.Service.Dtos;
+using Common.Service.Dtos.Validators;
 using System.IO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -42,7 +44,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Sqlite.Infrastructure.Internal;
 using Microsoft.Extensions.Caching.StackExchangeRedis;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Infrastructure.Internal;
-using Quartz.Logging;
 using Common.Mapping;
 using Common.Frame.Dtos.Account;
 using Common.Frame.Dtos.Frame;
@@ -123,6 +124,8 @@ namespace Common.Frame.Extensions
                 // Scans every assembly loaded at this moment. Validators in assemblies that load
                 // later are not registered.
                 services.AddValidatorsFromAssemblies(AppDomain.CurrentDomain.GetAssemblies());
+                // DataService works on AuditDto itself, whose generic validator the scan skips.
+                services.AddScoped<IValidator<AuditDto>, AuditDtoValidator<AuditDto>>();
             }
 
             //选项
@@ -300,10 +303,10 @@ namespace Common.Frame.Extensions
                 opt.UseFilter<CapLoggingFilter>();
 
                 // Storage and transport are configured separately from the storage and
-                // message-queue sections of the option.
-                opt.UseStorage(option.Storage.Provider, option.Storage.ConnectionString);
+                // transport settings of the option.
+                opt.UseStorage(option.StorageProvider, option.StorageConnectionString);
 
-                opt.UseMessageQueue(option.MessageQueue.Provider, option?.MessageQueue?.ConnectionString);
+                opt.UseMessageQueue(option.TransportProvider, option.TransportConnectionString);
             });
 
             //消费者
@@ -311,6 +314,29 @@ namespace Common.Frame.Extensions
 
             return services;
         }
+
+        /// <summary>
+        /// 使用消息存储
+        /// </summary>
+        private static CapOptions UseStorage(this CapOptions options, EventBus.StorageProvider provider, string? connectionString) => provider switch
+        {
+            EventBus.StorageProvider.Memory => options.UseInMemoryStorage(),
+            EventBus.StorageProvider.SqlServer => options.UseSqlServer(connectionString),
+            EventBus.StorageProvider.PostgreSql => options.UsePostgreSql(Guard.NotNull(connectionString)),
+            _ => throw new ArgumentOutOfRangeException(nameof(provider), Enum.GetName(provider))
+        };
+
+        /// <summary>
+        /// 使用消息通道
+        /// </summary>
+        private static CapOptions UseMessageQueue(this CapOptions options, EventBus.TransportProvider provider, string? connectionString) => provider switch
+        {
+            EventBus.TransportProvider.Memory => options.UseInMemoryMessageQueue(),
+            EventBus.TransportProvider.RabbitMQ => options.UseRabbitMQ(connectionString),
+            EventBus.TransportProvider.Kafka => options.UseKafka(connectionString),
+            EventBus.TransportProvider.Redis => options.UseRedis(connectionString),
+            _ => throw new ArgumentOutOfRangeException(nameof(provider), Enum.GetName(provider))
+        };
 
         private static IServiceCollection AddCronTask(this IServiceCollection services, CronTaskOption option, IConfiguration configuration)
         {

@@ -1,4 +1,4 @@
-using Common.Frame.Enums.EventBus;
+using static Common.Frame.Enums.EventBus;
 
 namespace Common.Frame.Options
 {

@@ -10,7 +10,6 @@ using Common.Frame.Dtos.Account;
 using Common.Frame.Entities.Account;
 using Common.Frame.Models.Account;
 using Common.Mapping;
-using Common.Service.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace Common.Frame.Services.Account

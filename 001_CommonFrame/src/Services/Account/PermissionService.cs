@@ -4,7 +4,6 @@ using Common.EntityFramework.Services.Interfaces;
 using Common.Frame.Contexts;
 using Common.Frame.Dtos.Account;
 using Common.Frame.Entities.Account;
-using Common.Frame.Generics.Account;
 using Common.Frame.Services.Account.Interfaces;
 using Common.Service.Service;
 using FluentValidation;

@@ -8,7 +8,6 @@ using Common.EntityFramework.Services.Interfaces;
 using Common.Mapping;
 using Common.Service.Pager.Models;
 using Common.Service.Service;
-using Common.Service.Validators;
 using FluentValidation;
 using Microsoft.EntityFrameworkCore;
 using System;

@@ -4,7 +4,6 @@ using Common.Frame.Entities.Frame;
 using Common.Frame.Services.Frame.Interfaces;
 using Common.EntityFramework.Services.Interfaces;
 using Common.Service.Service;
-using Common.Service.Validators;
 using FluentValidation;
 
 namespace Common.Frame.Services.Frame;

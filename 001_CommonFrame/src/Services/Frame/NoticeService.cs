@@ -141,14 +141,14 @@ public class NoticeService : AuditService<FrameContext, NoticeEntity, NoticeDto>
             var noticeUsers = await context
                 .Set<NoticeEntity>()
                 .AsNoTracking()
-                .Where(e => keySet.Contains(e.Id) && e.UserId != null && e.UserId != string.Empty)
-                .Select(e => new ValueTuple<string, string, string[]>(e.Id, e.UserId!, e.UserNotices.Select(u => u.UserId).ToArray()))
+                .Where(e => keySet.Contains(e.Id))
+                .Select(e => new ValueTuple<string, string, string[]?, string[]>(e.Id, e.Target, e.TargetUsers, e.UserNotices.Select(u => u.UserId).ToArray()))
                 .ToListAsync()
                 .ConfigureAwait(false);
 
             foreach (var notice in noticeUsers)
             {
-                // Notices whose UserId is exactly "All" get no per-reader rows here, so the
+                // Notices whose Target is exactly "All" get no per-reader rows here, so the
                 // receive queries, which go through UserNotices, never list them.
                 if (notice.Item2 == "All")
                 {
@@ -156,9 +156,10 @@ public class NoticeService : AuditService<FrameContext, NoticeEntity, NoticeDto>
                 }
 
                 // Except is a set difference, so it drops both readers who already have a row and
-                // duplicate ids. For example, "a,b,,a" with existing reader "b" yields only "a".
-                var userNotices = notice.Item2.Split(',', StringSplitOptions.RemoveEmptyEntries)
-                    .Except(notice.Item3)
+                // duplicate ids. For example, TargetUsers ["a","b","a"] with existing reader "b"
+                // yields only "a".
+                var userNotices = (notice.Item3 ?? [])
+                    .Except(notice.Item4)
                     .Select(id => new UserNoticeEntity { NoticeId = notice.Item1, UserId = id });
 
                 // The new rows are only added to the context and are not written until the context
