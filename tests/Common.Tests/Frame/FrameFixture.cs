@@ -35,7 +35,7 @@ public sealed class FrameFixture : IDisposable
 
     public static FrameOption SqliteOption(string file) => new()
     {
-        Database = new DatabaseOption { IsEnable = true, Provider = DatabaseProvider.Sqlite, ConnectionString = $"Data Source={file}", IsResetData = true },
+        Database = new DatabaseOption { IsEnable = true, Provider = DatabaseProvider.Sqlite, ConnectionString = $"Data Source={file};Cache=Shared", IsResetData = true },
         Cache = new CacheOption { IsEnable = true, Provider = Common.Frame.Enums.Cache.Provider.Memory },
     };
 
