@@ -1,5 +1,7 @@
 #!/usr/bin/env bash
-# Runs the test suite: makes the hosts the tests need ready, then runs dotnet test.
+# Runs the test suite: makes the hosts the tests need ready on this machine, then runs dotnet test.
+# PostgreSQL 15 and Redis serve the frame's start-up tests on 127.0.0.1; socat makes the
+# pseudo-terminal pair that stands in for a serial device. Each is installed only when missing.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
@@ -9,7 +11,13 @@ install() {
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "$@" >/dev/null
 }
 
-# socat makes the pseudo-terminal pair that stands in for a serial device.
 command -v socat >/dev/null || install socat
+
+[ -d /etc/postgresql/15/main ] || install postgresql-15
+pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
+runuser -u postgres -- psql -q -c "ALTER USER postgres PASSWORD '${COMMON_TEST_PG_PASSWORD:-postgres}';"
+
+command -v redis-server >/dev/null || install redis-server
+redis-cli ping >/dev/null 2>&1 || redis-server --daemonize yes --bind 127.0.0.1 >/dev/null
 
 dotnet test Common.sln
