@@ -322,7 +322,7 @@ namespace Common.Frame.Extensions
         {
             EventBus.StorageProvider.Memory => options.UseInMemoryStorage(),
             EventBus.StorageProvider.SqlServer => options.UseSqlServer(connectionString),
-            EventBus.StorageProvider.PostgreSql => options.UsePostgreSql(Guard.NotNull(connectionString)),
+            EventBus.StorageProvider.PostgreSql => options.UsePostgreSql(connectionString!),
             _ => throw new ArgumentOutOfRangeException(nameof(provider), Enum.GetName(provider))
         };
 

@@ -207,7 +207,11 @@ public sealed class StartupTests(FrameFixture fixture) : IDisposable
     public void SqlServer_cron_store_is_configured_and_UseFrame_migrates_for_a_persistent_store()
     {
         using (var sqlServer = FrameFixture.Register(Cron(CronProvider.SqlServer, "Server=127.0.0.1;Database=quartz")).BuildServiceProvider())
-            Assert.NotNull(sqlServer.GetRequiredService<Microsoft.Extensions.Options.IOptions<QuartzOptions>>().Value);
+        {
+            var store = sqlServer.GetRequiredService<Microsoft.Extensions.Options.IOptions<AdoJobStoreOptions>>().Value;
+            var dataSource = sqlServer.GetRequiredService<Microsoft.Extensions.Options.IOptionsMonitor<DataSourceOptions>>().Get(store.DataSource);
+            Assert.Equal((SchemaProvisioning.CreateIfMissing, "SqlServer", "Server=127.0.0.1;Database=quartz"), (store.SchemaProvisioning, dataSource.Provider, dataSource.ConnectionString));
+        }
 
         var option = Option(DatabaseProvider.Sqlite, $"Data Source={Path.Combine(fixture.Folder, "migrate.db")}");
         option.CronTask = new CronTaskOption { IsEnable = true, Provider = CronProvider.Sqlite, ConnectionString = $"Data Source={Path.Combine(fixture.Folder, "quartz-migrate.db")}" };
