@@ -15,9 +15,9 @@ command -v socat >/dev/null || install socat
 
 [ -d /etc/postgresql/15/main ] || install postgresql-15
 pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
-runuser -u postgres -- psql -q -c "ALTER USER postgres PASSWORD '${COMMON_TEST_PG_PASSWORD:-postgres}';"
+runuser -u postgres -- psql -q -v pw="${COMMON_TEST_PG_PASSWORD:-postgres}" <<< "ALTER USER postgres PASSWORD :'pw';"
 
 command -v redis-server >/dev/null || install redis-server
-redis-cli ping >/dev/null 2>&1 || redis-server --daemonize yes --bind 127.0.0.1 >/dev/null
+redis-cli ping >/dev/null 2>&1 || redis-server --daemonize yes --bind 127.0.0.1 --save '' >/dev/null
 
 dotnet test Common.sln

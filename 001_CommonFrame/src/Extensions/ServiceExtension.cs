@@ -79,7 +79,8 @@ namespace Common.Frame.Extensions
             // Builds a throwaway provider from only the services registered so far, just to get a
             // logger before anything else is added. Services registered later in this method
             // cannot be resolved from it.
-            var logger = services.BuildServiceProvider() .GetRequiredService<ILogger<BaseEntity>>();
+            var loggerProvider = services.BuildServiceProvider();
+            var logger = loggerProvider.GetRequiredService<ILogger<BaseEntity>>();
 
             //应用校验
             {
@@ -104,6 +105,8 @@ namespace Common.Frame.Extensions
                 if (!result.Success)
                 {
                     logger.LogError(result.Message);
+                    // Disposing the provider writes out the console logger's queue before the exit.
+                    loggerProvider.Dispose();
                     Environment.Exit(0);
                 }
             }

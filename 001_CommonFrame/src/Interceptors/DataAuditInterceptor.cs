@@ -75,9 +75,9 @@ namespace Common.Frame.Interceptors
                 // 修改
                 if (entry.State == EntityState.Modified)
                 {
-                    // Only updates keep the old values; added and deleted rows store just the
-                    // current values.
-                    dataAuditEntity.OriginalValue = entry.OriginalValues.ToObject().ToJson();
+                    // Only updates keep the old values, read from the stored row; added and deleted
+                    // rows store just the current values.
+                    dataAuditEntity.OriginalValue = entry.GetDatabaseValues()?.ToObject().ToJson();
                 }
 
                 entities.Add(dataAuditEntity);

@@ -7,7 +7,7 @@ namespace Common.Service.Interceptors;
 
 /// <summary>
 /// Stamps audit rows before they are saved: an added row gets its create and update stamps, a
-/// modified row its update stamps.
+/// modified row its update stamps while its stored create stamps stay.
 /// </summary>
 public class AuditInterceptor : SaveChangesInterceptor
 {
@@ -36,6 +36,12 @@ public class AuditInterceptor : SaveChangesInterceptor
             {
                 entry.Entity.CreateAt = now;
                 entry.Entity.CreateBy = userId;
+            }
+
+            if (entry.State == EntityState.Modified)
+            {
+                entry.Property(e => e.CreateAt).IsModified = false;
+                entry.Property(e => e.CreateBy).IsModified = false;
             }
 
             if (entry.State is EntityState.Added or EntityState.Modified)

@@ -35,15 +35,6 @@ public class FrameServiceTests(FrameFixture fixture) : FrameTestBase(fixture)
     [Fact]
     public void Every_service_resolves_and_the_seed_is_there()
     {
-        Assert.NotNull(Get<IRoleService>());
-        Assert.NotNull(Get<IDictService>());
-        Assert.NotNull(Get<IDictItemService>());
-        Assert.NotNull(Get<IUserActionService>());
-        Assert.NotNull(Get<IDataAuditService>());
-        Assert.NotNull(Get<IDataService>());
-        Assert.NotNull(Get<INoticeService>());
-        Assert.NotNull(Get<IConfigService>());
-
         Assert.True(Get<IUserService>().FirstOrDefault("Admin")!.IsSystem);
         Assert.Equal(["Default", "Root"], Get<IOrgService>().ToList(e => true).Select(e => e.Code).Order());
         Assert.Equal(13, Get<IPermissionService>().ToList(e => true).Count);

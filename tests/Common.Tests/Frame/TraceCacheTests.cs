@@ -52,8 +52,14 @@ public class TraceCacheTests(FrameFixture fixture) : FrameTestBase(fixture)
         var modified = Assert.Single(audits.ToList(e => e.EntityState == "Modified"));
         Assert.Contains("Old", modified.OriginalValue);
         Assert.Contains("New", modified.CurrentValue);
+
+        using var rename = provider.CreateScope();
+        await rename.ServiceProvider.GetRequiredService<IDictService>().UpdateAsync(new DictDto { Id = "d", Code = "Color", Name = "Renamed" });
+        var renamed = Assert.Single(audits.ToList(e => e.EntityState == "Modified" && e.CurrentValue!.Contains("Renamed")));
+        Assert.Contains("\"New\"", renamed.OriginalValue);
+        Assert.DoesNotContain("Renamed", renamed.OriginalValue);
         Assert.Equal(0, await audits.DeleteDayAsync(1));
-        Assert.Equal(2, await audits.DeleteAllAsync());
+        Assert.Equal(3, await audits.DeleteAllAsync());
         ServiceExtension.FrameOption = FrameFixture.SqliteOption(Path.Combine(fixture.Folder, "frame.db"));
     }
 

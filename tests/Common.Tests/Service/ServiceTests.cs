@@ -190,6 +190,11 @@ public sealed class ServiceTests : IDisposable
         var updated = Stored("a");
         Assert.Equal(("tester", "editor"), (updated.CreateBy, updated.UpdateBy));
         Assert.True(updated.UpdateAt >= added.UpdateAt);
+
+        // A DTO built from a form carries no create stamps; the stored ones stay.
+        var stored = Stored("b");
+        _service.Update(Dto("form", 8, "b"));
+        Assert.Equal((stored.CreateBy, stored.CreateAt, "editor"), (Stored("b").CreateBy, Stored("b").CreateAt, Stored("b").UpdateBy));
     }
 
     [Fact]
