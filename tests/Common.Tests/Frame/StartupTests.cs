@@ -1,5 +1,6 @@
 using Common.Frame.Contexts;
 using Common.Frame.Dtos.Frame;
+using Common.Frame.Entities.Account;
 using Common.Frame.Entities.Frame;
 using Common.Frame.Extensions;
 using Common.Frame.Interceptors;
@@ -8,6 +9,8 @@ using Common.Frame.Services.Account.Interfaces;
 using Common.Frame.Services.Cache.Interfaces;
 using Common.Frame.Services.Frame.Interfaces;
 using Common.Service.Interceptors;
+using Common.Service.Pager.Helper;
+using Common.Service.Pager.Models;
 using DotNetCore.CAP;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -53,6 +56,9 @@ public sealed class StartupTests(FrameFixture fixture) : IDisposable
         using var scope = provider.CreateScope();
         var tree = await scope.ServiceProvider.GetRequiredService<IPermissionService>().GetTreeByUserIdAsync("Admin");
         Assert.Equal(["Account", "Frame", "Trace"], tree.Select(e => e.Code));
+        var parameters = new List<object>();
+        var sql = SqlHelper.ParserOrders(SqlHelper.ParserWheres("SELECT * FROM account_user", [new Where { Field = "username", Operator = WhereOperator.Equal, Value = "Admin" }], parameters), [new Order { Field = "name" }]);
+        Assert.Equal("Admin", Assert.Single(scope.ServiceProvider.GetRequiredService<FrameContext>().Set<UserEntity>().FromSqlRaw(sql, [.. parameters]).AsEnumerable()).Id);
 
         var notices = scope.ServiceProvider.GetRequiredService<INoticeService>();
         var notice = new NoticeDto { UserId = "Admin", Title = "t", Type = "Default", Level = "Low", State = "Created", Target = "Range", TargetUsers = ["Admin"] };

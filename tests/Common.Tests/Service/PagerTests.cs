@@ -75,25 +75,33 @@ public class PagerTests
     [Fact]
     public void SqlHelper_builds_conditions_orders_and_wrappers()
     {
-        string Sql(WhereOperator op, string value) => SqlHelper.ParseWhereOperator(W("f", op, value));
-        Assert.Equal("f = 1", Sql(WhereOperator.Equal, "1"));
-        Assert.Equal("f != 1", Sql(WhereOperator.NotEqual, "1"));
-        Assert.Equal("f > 1", Sql(WhereOperator.Greater, "1"));
-        Assert.Equal("f >= 1", Sql(WhereOperator.GreaterEqual, "1"));
-        Assert.Equal("f < 1", Sql(WhereOperator.Less, "1"));
-        Assert.Equal("f <= 1", Sql(WhereOperator.LessEqual, "1"));
-        Assert.Equal("f LIKE '%o''k%'", Sql(WhereOperator.Contains, "o'k"));
-        Assert.Equal("f LIKE 'a%'", Sql(WhereOperator.StartsWith, "a"));
-        Assert.Equal("f LIKE '%a'", Sql(WhereOperator.EndsWith, "a"));
-        Assert.Equal("f IN (1, 2)", Sql(WhereOperator.In, "1, 2"));
+        string Sql(WhereOperator op, string value, params object[] values)
+        {
+            var parameters = new List<object>();
+            var sql = SqlHelper.ParseWhereOperator(W("t.f", op, value), parameters);
+            Assert.Equal(values, parameters);
+            return sql;
+        }
+        Assert.Equal("t.f = {0}", Sql(WhereOperator.Equal, "1", "1"));
+        Assert.Equal("t.f != {0}", Sql(WhereOperator.NotEqual, "1", "1"));
+        Assert.Equal("t.f > {0}", Sql(WhereOperator.Greater, "1", "1"));
+        Assert.Equal("t.f >= {0}", Sql(WhereOperator.GreaterEqual, "1", "1"));
+        Assert.Equal("t.f < {0}", Sql(WhereOperator.Less, "1", "1"));
+        Assert.Equal("t.f <= {0}", Sql(WhereOperator.LessEqual, "1", "1"));
+        Assert.Equal("t.f LIKE {0}", Sql(WhereOperator.Contains, "o'k", "%o'k%"));
+        Assert.Equal("t.f LIKE {0}", Sql(WhereOperator.StartsWith, "a", "a%"));
+        Assert.Equal("t.f LIKE {0}", Sql(WhereOperator.EndsWith, "a", "%a"));
+        Assert.Equal("t.f IN ({0}, {1})", Sql(WhereOperator.In, "1, 2", "1", "2"));
         Assert.Equal("1=0", Sql(WhereOperator.In, ""));
-        Assert.Equal("f NOT IN (1)", Sql(WhereOperator.NotIn, "1"));
+        Assert.Equal("t.f NOT IN ({0})", Sql(WhereOperator.NotIn, "1", "1"));
         Assert.Equal("1=1", Sql(WhereOperator.NotIn, ","));
-        Assert.Equal("f BETWEEN 1 AND 2", Sql(WhereOperator.Between, "1,2"));
+        Assert.Equal("t.f BETWEEN {0} AND {1}", Sql(WhereOperator.Between, "1,2", "1", "2"));
         Assert.Throws<ArgumentException>(() => Sql(WhereOperator.Between, "1"));
+        Assert.Throws<ArgumentException>(() => SqlHelper.ParseWhereOperator(W("f f", WhereOperator.Contains, "a"), []));
+        Assert.Throws<ArgumentException>(() => SqlHelper.ParserOrder(new Order { Field = "f f" }));
 
-        Assert.Equal("SELECT * FROM (q) WHERE a = 1 OR b > 2", SqlHelper.ParserWheres("q", [W("a", WhereOperator.Equal, "1"), W("b", WhereOperator.Greater, "2", WhereLogic.Or)]));
-        Assert.Equal("q", SqlHelper.ParserWheres("q", []));
-        Assert.Equal("SELECT * FROM (q) ORDER BY a ASC,b DESC", SqlHelper.ParserOrders("q", [new Order { Field = "a" }, new Order { Field = "b", Sequence = OrderSequence.DESC }]));
+        Assert.Equal("SELECT * FROM (q) AS t WHERE a = {0} OR \"B\" > {1}", SqlHelper.ParserWheres("q", [W("a", WhereOperator.Equal, "1"), W("\"B\"", WhereOperator.Greater, "2", WhereLogic.Or)], []));
+        Assert.Equal("q", SqlHelper.ParserWheres("q", [], []));
+        Assert.Equal("SELECT * FROM (q) AS t ORDER BY a ASC,[b] DESC", SqlHelper.ParserOrders("q", [new Order { Field = "a" }, new Order { Field = "[b]", Sequence = OrderSequence.DESC }]));
     }
 }

@@ -9,6 +9,7 @@ using Common.Service.Entities;
 using Common.Service.Entities.Types;
 using Common.Service.Interceptors;
 using Common.Service.Pager;
+using Common.Service.Pager.Helper;
 using Common.Service.Pager.Models;
 using Common.Service.Service;
 using Common.Service.Services.Interfaces;
@@ -210,5 +211,9 @@ public sealed class ServiceTests : IDisposable
         Assert.Equal((3, 0, 9), (past.TotalCount, past.Count, past.PageNumber));
         var normalised = _service.ToPage(new Page { Number = 0, Size = -1 });
         Assert.Equal((1, 10, 3), (normalised.PageNumber, normalised.PageSize, normalised.Count));
+
+        var parameters = new List<object>();
+        var sql = SqlHelper.ParserOrders(SqlHelper.ParserWheres("SELECT * FROM svc_item", [new Where { Field = "Name", Operator = WhereOperator.In, Value = "a,c" }, new Where { Field = "Qty", Operator = WhereOperator.Greater, Value = "1", Logic = WhereLogic.Or }], parameters), [new Order { Field = "Qty", Sequence = OrderSequence.DESC }]);
+        Assert.Equal(["c", "b", "a"], _service.Repository.DbContext.Set<SvcItem>().FromSqlRaw(sql, [.. parameters]).AsEnumerable().Select(e => e.Name));
     }
 }

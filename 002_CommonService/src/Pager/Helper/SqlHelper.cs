@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Common.NETCore;
 using Common.Service.Pager.Models;
 
@@ -9,7 +10,15 @@ namespace Common.Service.Pager.Helper;
 
 public static class SqlHelper
 {
-    public static string ParserWheres(string query, IEnumerable<Where> wheres)
+    /// <summary>
+    ///     字段名：标识符，可用 . 连接，可带 "" 或 [] 引号
+    /// </summary>
+    private static readonly Regex FieldRegex = new(@"^(\w+|""[^""]+""|\[[^\]]+\])(\.(\w+|""[^""]+""|\[[^\]]+\]))*$");
+
+    /// <summary>
+    ///     值写作 {0}、{1} 等占位符，按序加入 parameters，与 FromSqlRaw / SqlQueryRaw 的参数一致
+    /// </summary>
+    public static string ParserWheres(string query, IEnumerable<Where> wheres, IList<object> parameters)
     {
         var enumerable = wheres as IReadOnlyCollection<Where> ?? wheres.ToArray();
 
@@ -17,12 +26,12 @@ public static class SqlHelper
             // 为空不进行筛选
             return query;
 
-        return "SELECT * FROM (" + query + ") " + ParserWheres(enumerable);
+        return "SELECT * FROM (" + query + ") AS t " + ParserWheres(enumerable, parameters);
     }
 
-    public static string ParserWheres(IEnumerable<Where> wheres)
+    public static string ParserWheres(IEnumerable<Where> wheres, IList<object> parameters)
     {
-        var conditions = ParseWhereLogic(wheres);
+        var conditions = ParseWhereLogic(wheres, parameters);
 
         return "WHERE " + conditions;
     }
@@ -31,14 +40,15 @@ public static class SqlHelper
     ///     Sql表达式的连接逻辑 AndAlso 或者 OrElse
     /// </summary>
     /// <param name="wheres"></param>
+    /// <param name="parameters">条件的值</param>
     /// <returns></returns>
-    public static string ParseWhereLogic(IEnumerable<Where> wheres)
+    public static string ParseWhereLogic(IEnumerable<Where> wheres, IList<object> parameters)
     {
         var whereBuilder = new StringBuilder();
 
         foreach (var item in wheres)
         {
-            var whereOperator = ParseWhereOperator(item);
+            var whereOperator = ParseWhereOperator(item, parameters);
 
             if (whereBuilder.Length == 0)
             {
@@ -61,62 +71,65 @@ public static class SqlHelper
     ///     解析为 Sql 运算符
     /// </summary>
     /// <param name="where"></param>
+    /// <param name="parameters">条件的值</param>
     /// <returns></returns>
-    public static string ParseWhereOperator(Where where)
+    public static string ParseWhereOperator(Where where, IList<object> parameters)
     {
         Guard.NotNull(where.Field, "where.Field");
         Guard.NotNull(where.Value, "where.Value");
+
+        var field = ParseField(where.Field);
 
         var whereOperator = where.Operator;
         switch (whereOperator)
         {
             case WhereOperator.Equal:
-                return where.Field + " = " + where.Value;
+                return field + " = " + Parameter(parameters, where.Value);
 
             case WhereOperator.NotEqual:
-                return where.Field + " != " + where.Value;
+                return field + " != " + Parameter(parameters, where.Value);
 
             case WhereOperator.Greater:
-                return where.Field + " > " + where.Value;
+                return field + " > " + Parameter(parameters, where.Value);
 
             case WhereOperator.GreaterEqual:
-                return where.Field + " >= " + where.Value;
+                return field + " >= " + Parameter(parameters, where.Value);
 
             case WhereOperator.Less:
-                return where.Field + " < " + where.Value;
+                return field + " < " + Parameter(parameters, where.Value);
 
             case WhereOperator.LessEqual:
-                return where.Field + " <= " + where.Value;
+                return field + " <= " + Parameter(parameters, where.Value);
 
             case WhereOperator.Contains:
-                return where.Field + " LIKE '%" + EscapeLikeValue(where.Value) + "%'";
+                return field + " LIKE " + Parameter(parameters, "%" + where.Value + "%");
 
             case WhereOperator.StartsWith:
-                return where.Field + " LIKE '" + EscapeLikeValue(where.Value) + "%'";
+                return field + " LIKE " + Parameter(parameters, where.Value + "%");
 
             case WhereOperator.EndsWith:
-                return where.Field + " LIKE '%" + EscapeLikeValue(where.Value) + "'";
+                return field + " LIKE " + Parameter(parameters, "%" + where.Value);
 
             case WhereOperator.In:
                 var inValues = SplitValues(where.Value);
                 if (inValues.Length == 0)
                     return "1=0";
 
-                return where.Field + " IN (" + string.Join(", ", inValues) + ")";
+                return field + " IN (" + string.Join(", ", inValues.Select(value => Parameter(parameters, value))) + ")";
 
             case WhereOperator.NotIn:
                 var notInValues = SplitValues(where.Value);
                 if (notInValues.Length == 0)
                     return "1=1";
 
-                return where.Field + " NOT IN (" + string.Join(", ", notInValues) + ")";
+                return field + " NOT IN (" + string.Join(", ", notInValues.Select(value => Parameter(parameters, value))) + ")";
 
             case WhereOperator.Between:
                 var parts = SplitValues(where.Value);
                 if (parts.Length != 2)
                     throw new ArgumentException("Between 参数错误", nameof(where));
 
-                return $"{where.Field} BETWEEN {parts[0]} AND {parts[1]}";
+                return $"{field} BETWEEN {Parameter(parameters, parts[0])} AND {Parameter(parameters, parts[1])}";
 
             default:
                 throw new NotSupportedException($"不支持此操作：{where.Operator}");
@@ -138,7 +151,7 @@ public static class SqlHelper
             // 为空不进行排序
             return query;
 
-        return "SELECT * FROM (" + query + ") " + ParserOrders(enumerable);
+        return "SELECT * FROM (" + query + ") AS t " + ParserOrders(enumerable);
     }
 
 
@@ -156,10 +169,10 @@ public static class SqlHelper
         switch (orderSequence)
         {
             case OrderSequence.ASC:
-                return $"{order.Field} ASC";
+                return $"{ParseField(order.Field)} ASC";
 
             case OrderSequence.DESC:
-                return $"{order.Field} DESC";
+                return $"{ParseField(order.Field)} DESC";
 
             default:
                 throw new NotSupportedException($"不支持此操作：{order.Sequence}");
@@ -171,8 +184,18 @@ public static class SqlHelper
         return value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     }
 
-    private static string EscapeLikeValue(string value)
+    private static string ParseField(string field)
     {
-        return value.Replace("'", "''");
+        if (!FieldRegex.IsMatch(field))
+            throw new ArgumentException($"字段名错误：{field}", nameof(field));
+
+        return field;
+    }
+
+    private static string Parameter(IList<object> parameters, string value)
+    {
+        parameters.Add(value);
+
+        return "{" + (parameters.Count - 1) + "}";
     }
 }
