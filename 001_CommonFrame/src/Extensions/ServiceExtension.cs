@@ -161,9 +161,9 @@ namespace Common.Frame.Extensions
         public static IServiceProvider UseFrame(this IServiceProvider provider)
         {
             using var scope = provider.CreateScope();
-            // Resolving the context here requires the database section to be enabled. The scope is
-            // disposed when this method returns.
-            var context = scope.ServiceProvider.GetRequiredService<FrameContext>();
+            // The context is null when the database section is disabled. The scope is disposed
+            // when this method returns.
+            var context = scope.ServiceProvider.GetService<FrameContext>();
 
             if(FrameOption.Database.IsEnable)
             {
@@ -171,7 +171,7 @@ namespace Common.Frame.Extensions
                 {
                     // Runs on this scope's context only, and only for the SQLite database
                     // provider.
-                    context.Database.ExecuteSqlRaw("PRAGMA synchronous = OFF;");
+                    context!.Database.ExecuteSqlRaw("PRAGMA synchronous = OFF;");
                 }
             }
             // The in-memory scheduler store needs no schema, so only persistent cron providers
@@ -180,15 +180,15 @@ namespace Common.Frame.Extensions
             {
                 if(FrameOption.CronTask.Provider == CronTask.Provider.SqlServer)
                 {
-                    context.Database.Migrate();
+                    context?.Database.Migrate();
                 }
                 else if(FrameOption.CronTask.Provider == CronTask.Provider.PostgreSql)
                 {
-                    context.Database.Migrate();
+                    context?.Database.Migrate();
                 }
                 else if(FrameOption.CronTask.Provider == CronTask.Provider.Sqlite)
                 {
-                    context.Database.Migrate();
+                    context?.Database.Migrate();
                 }
                 else
                 {

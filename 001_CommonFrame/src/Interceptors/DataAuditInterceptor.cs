@@ -1,8 +1,11 @@
+using Common.EntityFramework.Services.Interfaces;
 using Common.Frame.Entities.Trace;
 using Common.NETCore.Extensions;
+using Common.Service.Interceptors;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Diagnostics;
+using System.Diagnostics;
 using System.Reflection;
 
 namespace Common.Frame.Interceptors
@@ -12,6 +15,9 @@ namespace Common.Frame.Interceptors
     /// </summary>
     public class DataAuditInterceptor : SaveChangesInterceptor
     {
+        // The runtime, EF Core and the framework's own assemblies, which stand between the caller and this interceptor.
+        private static readonly Assembly[] FrameworkAssemblies = [typeof(object).Assembly, typeof(DbContext).Assembly, typeof(AuditInterceptor).Assembly, typeof(IRepository<,>).Assembly, typeof(DataAuditInterceptor).Assembly];
+
         /// <inheritdoc />
         public override InterceptionResult<int> SavingChanges(DbContextEventData eventData, InterceptionResult<int> result)
         {
@@ -45,8 +51,9 @@ namespace Common.Frame.Interceptors
                 context.ChangeTracker.DetectChanges();
             }
             DateTime nowTime = DateTime.Now;
-            // Records the calling assembly's name as the action source for every row in this save.
-            string currentAction = Assembly.GetCallingAssembly().ToString();
+            // Records the name of the assembly whose code saved as the action source for every row in
+            // this save, or the entry assembly's when an await has left no such caller on the stack.
+            string? currentAction = (new StackTrace().GetFrames().Select(e => e.GetMethod()?.DeclaringType?.Assembly).FirstOrDefault(e => e != null && !FrameworkAssemblies.Contains(e)) ?? Assembly.GetEntryAssembly())?.ToString();
             List<DataAuditEntity> entities = [];
             foreach (EntityEntry entry in context.ChangeTracker.Entries())
             {

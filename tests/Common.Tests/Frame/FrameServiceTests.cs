@@ -106,8 +106,10 @@ public class FrameServiceTests(FrameFixture fixture) : FrameTestBase(fixture)
         Assert.True(await configs.AnyKeyAsync("SITE.name"));
         Assert.False(configs.AnyKey("other"));
 
+        configs.Add(new ConfigDto { Key = "theme", Value = "light" });
         var site = new SiteConfigService(Get<IRepository<FrameContext, ConfigEntity>>(), Get<IValidator<ConfigDto>>());
         Assert.Equal(2, await site.SaveAsync(new SiteConfig { Title = "a", Theme = "dark" }));
+        Assert.Equal("dark", Assert.Single(configs.ToList(e => e.Key.ToUpper() == "THEME")).Value);
         var first = configs.FirstOrDefaultByKey("Title");
         Assert.Equal("a", first.Value);
         await Task.Delay(20);

@@ -135,6 +135,7 @@ public sealed class StartupTests(FrameFixture fixture) : IDisposable
             builder.Logging.AddProvider(logs);
         FrameFixture.Register(option, builder.Services);
         var host = builder.Build();
+        host.Services.UseFrame();
         await host.StartAsync();
         return host;
     }

@@ -42,7 +42,7 @@ public class TraceCacheTests(FrameFixture fixture) : FrameTestBase(fixture)
         var dicts = scope.ServiceProvider.GetRequiredService<IDictService>();
         dicts.Add(new DictDto { Id = "d", Code = "Color", Name = "Old" });
         var added = Assert.Single(audits.ToList(e => true));
-        Assert.Equal(("frame_dict", "Added"), (added.TableName, added.EntityState));
+        Assert.Equal(("frame_dict", "Added", typeof(TraceCacheTests).Assembly.ToString()), (added.TableName, added.EntityState, added.CurrentAction));
         Assert.Contains("Old", added.CurrentValue);
         Assert.Null(added.OriginalValue);
 

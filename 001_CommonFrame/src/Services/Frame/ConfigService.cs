@@ -58,11 +58,12 @@ public class ConfigService : AuditService<FrameContext, ConfigEntity, ConfigDto>
             // 配置组保存是 Key + UpdateAt 的原子全量替换：先锁定相关行，再以 Key 为幂等边界写入。
             IReadOnlyList<string> keys = ConfigValues<T>.Keys;
             // The read runs inside the Serializable transaction so the existing rows for these
-            // keys stay locked until the write. The dictionary ignores case, so a differently
-            // cased incoming key still matches its stored row.
+            // keys stay locked until the write. Both the query and the dictionary ignore case, so
+            // a differently cased incoming key still matches its stored row.
+            string[] normalizedKeys = keys.Select(key => key.ToUpperInvariant()).ToArray();
             Dictionary<string, ConfigEntity> previous = await db.Set<ConfigEntity>()
                 .AsNoTracking()
-                .Where(row => keys.Contains(row.Key))
+                .Where(row => normalizedKeys.Contains(row.Key.ToUpper()))
                 .ToDictionaryAsync(row => row.Key, StringComparer.OrdinalIgnoreCase)
                 .ConfigureAwait(false);
             List<ConfigEntity> entities = ConfigValues<T>.ToEntities(dto);
