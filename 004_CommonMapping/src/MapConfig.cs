@@ -403,7 +403,11 @@ sealed class MapConfig(
         foreach (var (member, expand) in local.Expands)
         {
             paths[member] = expand.Path;
-            members.Remove(member);
+            // As in WithExpand, a condition on the member survives without its value source.
+            if (members.TryGetValue(member, out var rule) && (rule.Condition is not null || rule.Predicate is not null))
+                members[member] = rule with { Expression = null, Resolver = null };
+            else
+                members.Remove(member);
             ignored.Remove(member);
             expands[member] = expand;
             bridges.Remove(member);

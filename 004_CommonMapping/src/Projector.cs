@@ -79,8 +79,9 @@ internal sealed class Projector(Engine engine)
         // members bound.
         if (options?.UseConvention == false || config.UseConvention == false) return false;
 
-        if (PropertyCache.TryGet(source.Type, target.Name, options?.NameNormalizer, out var property))
-            return TryUseValue(Expression.Property(source, property.Info), target.Type, inMemory, options, scope, out value) && TryApplyCondition(source, target.Name, config, ref value);
+        if (PropertyCache.TryGet(source.Type, target.Name, options?.NameNormalizer, out var property) &&
+            TryUseValue(Expression.Property(source, property.Info), target.Type, inMemory, options, scope, out value) && TryApplyCondition(source, target.Name, config, ref value))
+            return true;
 
         if (TypeRules.Collection(target.Type) && (options?.BridgeCollections ?? true) && TryBuildBridgeCollection(source, target, inMemory, options, scope, out value))
             return TryApplyCondition(source, target.Name, config, ref value);

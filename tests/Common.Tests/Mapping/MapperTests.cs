@@ -85,6 +85,9 @@ public class MapperTests
         var actions = new[] { new MapAction { Id = "x", UserId = "a1", User = new MapAuthor { Id = "a1", Name = "Ann" } } }.AsQueryable();
         var action = actions.ProjectTo<ActionDto>(o => o.Configure<MapAction, ActionDto>().Expand(e => e.User, e => e.User, e => e.Name)).Single();
         Assert.Equal(("x", "a1", "Ann", ""), (action.Id, action.UserId, action.User!.Name, action.User.Id));
+        var engine = Mapper.Create(e => e.Configure<MapAction, ActionDto>(b => b.Ignore("Id")));
+        var unread = actions.ProjectTo<ActionDto>(engine, o => o.Configure<MapAction, ActionDto>().Expand(e => e.User, e => e.User, e => e.Name).When(e => e.UserId == null, e => e.User)).Single();
+        Assert.Equal(("", "a1", null), (unread.Id, unread.UserId, unread.User));
     }
 
     [Fact]
