@@ -360,7 +360,8 @@ namespace Common.Net.Com
 
         /// <summary>
         /// Shared body of the background read loops. Each batch of available bytes raises Readed;
-        /// any read or handler error closes the port and ends the loop.
+        /// a read timeout starts the next read, and any other read error closes the port and ends
+        /// the loop.
         /// </summary>
         private void ReadLoop()
         {
@@ -387,6 +388,11 @@ namespace Common.Net.Com
                         }
 
                         OnReaded(this, data);
+                    }
+                    catch (TimeoutException)
+                    {
+                        // With ReadTimeout set, a quiet line is not a failure; the loop reads on.
+                        continue;
                     }
                     catch
                     {
@@ -424,6 +430,10 @@ namespace Common.Net.Com
                         }
 
                         OnReaded(this, received);
+                    }
+                    catch (TimeoutException)
+                    {
+                        continue;
                     }
                     catch
                     {

@@ -357,7 +357,9 @@ public class HttpServer : IDisposable
         // understated bodies.
         ValidateContentLength(request, maxBodySize);
 
-        var encoding = request.ContentEncoding ?? defaultEncoding;
+        // ContentEncoding is never null: without a declared charset it is the platform default, so
+        // the configured encoding is used then.
+        var encoding = request.ContentType?.Contains("charset=", StringComparison.OrdinalIgnoreCase) == true ? request.ContentEncoding : defaultEncoding;
 
         return await DecodeBoundedAsync(request.InputStream,
                 encoding,
