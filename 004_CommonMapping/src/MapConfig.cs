@@ -59,6 +59,19 @@ sealed class MapConfig(
         source.ToDictionary(e => e.Key, e => e.Value, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
+    /// Only the value source is dropped from an existing rule. Its Condition or Predicate is kept,
+    /// so a conditional rule survives being redirected to a path, expand or bridge. A rule without
+    /// either condition is removed outright.
+    /// </summary>
+    static void DropValueSource(Dictionary<string, MemberRule> members, string member)
+    {
+        if (members.TryGetValue(member, out var rule) && (rule.Condition is not null || rule.Predicate is not null))
+            members[member] = rule with { Expression = null, Resolver = null };
+        else
+            members.Remove(member);
+    }
+
+    /// <summary>
     /// Sets a plain source path for the member. It drops any ignore, expand or bridge on that
     /// member, because only one value source can be in effect at a time.
     /// </summary>
@@ -71,13 +84,7 @@ sealed class MapConfig(
         var bridges = Copy(Bridges);
 
         paths[member] = path;
-        // Only the value source is dropped from an existing rule. Its Condition or Predicate is
-        // kept, so a conditional rule survives being redirected to a path. A rule without either
-        // condition is removed outright.
-        if (members.TryGetValue(member, out var rule) && (rule.Condition is not null || rule.Predicate is not null))
-            members[member] = rule with { Expression = null, Resolver = null };
-        else
-            members.Remove(member);
+        DropValueSource(members, member);
         ignored.Remove(member);
         expands.Remove(member);
         bridges.Remove(member);
@@ -98,10 +105,7 @@ sealed class MapConfig(
         var bridges = Copy(Bridges);
 
         paths[member] = path;
-        if (rules.TryGetValue(member, out var rule) && (rule.Condition is not null || rule.Predicate is not null))
-            rules[member] = rule with { Expression = null, Resolver = null };
-        else
-            rules.Remove(member);
+        DropValueSource(rules, member);
         ignored.Remove(member);
         // This overwrites any earlier expand for the member instead of merging the member lists.
         expands[member] = new ExpandRule(path, new HashSet<string>(Names.Normalize(members), StringComparer.OrdinalIgnoreCase));
@@ -223,10 +227,7 @@ sealed class MapConfig(
         var bridges = Copy(Bridges);
 
         paths.Remove(member);
-        if (members.TryGetValue(member, out var rule) && (rule.Condition is not null || rule.Predicate is not null))
-            members[member] = rule with { Expression = null, Resolver = null };
-        else
-            members.Remove(member);
+        DropValueSource(members, member);
         ignored.Remove(member);
         expands.Remove(member);
         bridges[member] = new BridgeRule(source, item);
@@ -403,11 +404,7 @@ sealed class MapConfig(
         foreach (var (member, expand) in local.Expands)
         {
             paths[member] = expand.Path;
-            // As in WithExpand, a condition on the member survives without its value source.
-            if (members.TryGetValue(member, out var rule) && (rule.Condition is not null || rule.Predicate is not null))
-                members[member] = rule with { Expression = null, Resolver = null };
-            else
-                members.Remove(member);
+            DropValueSource(members, member);
             ignored.Remove(member);
             expands[member] = expand;
             bridges.Remove(member);
@@ -420,10 +417,7 @@ sealed class MapConfig(
         foreach (var (member, bridge) in local.Bridges)
         {
             paths.Remove(member);
-            if (members.TryGetValue(member, out var rule) && (rule.Condition is not null || rule.Predicate is not null))
-                members[member] = rule with { Expression = null, Resolver = null };
-            else
-                members.Remove(member);
+            DropValueSource(members, member);
             ignored.Remove(member);
             expands.Remove(member);
             bridges[member] = bridge;

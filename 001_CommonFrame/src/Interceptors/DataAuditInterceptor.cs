@@ -51,9 +51,6 @@ namespace Common.Frame.Interceptors
                 context.ChangeTracker.DetectChanges();
             }
             DateTime nowTime = DateTime.Now;
-            // Records the name of the assembly whose code saved as the action source for every row in
-            // this save, or the entry assembly's when an await has left no such caller on the stack.
-            string? currentAction = (new StackTrace().GetFrames().Select(e => e.GetMethod()?.DeclaringType?.Assembly).FirstOrDefault(e => e != null && !FrameworkAssemblies.Contains(e)) ?? Assembly.GetEntryAssembly())?.ToString();
             List<DataAuditEntity> entities = [];
             foreach (EntityEntry entry in context.ChangeTracker.Entries())
             {
@@ -74,7 +71,6 @@ namespace Common.Frame.Interceptors
                     TableName = entry.Metadata.GetTableName() ?? string.Empty,
                     EntityState = Enum.GetName(entry.State) ?? string.Empty,
                     CurrentValue = entry.CurrentValues.ToObject().ToJson(),
-                    CurrentAction = currentAction,
                     IsEnable = true,
                     CreateAt = nowTime
                 };
@@ -93,6 +89,11 @@ namespace Common.Frame.Interceptors
             // changes.
             if (entities.Count > 0)
             {
+                // Records the name of the assembly whose code saved as the action source for every
+                // row in this save, or the entry assembly's when an await has left no such caller on
+                // the stack. The stack is walked only when there is a row to record.
+                string? currentAction = (new StackTrace().GetFrames().Select(e => e.GetMethod()?.DeclaringType?.Assembly).FirstOrDefault(e => e != null && !FrameworkAssemblies.Contains(e)) ?? Assembly.GetEntryAssembly())?.ToString();
+                entities.ForEach(e => e.CurrentAction = currentAction);
                 context.Set<DataAuditEntity>().AddRange(entities);
             }
         }
