@@ -19,14 +19,14 @@ namespace Common.Frame.Contexts;
 ///         <see cref="DbContext" /> and overriding <see cref="DbContext.OnModelCreating" />.
 ///     </para>
 /// </summary>
-public static class Ext
+public static class ModelBuilderExtension
 {
 
     /// <summary>
     ///     Applies configurations from <see cref="IEntityTypeConfiguration{TEntity}" /> instances
     ///     defined in the given assembly.
     /// </summary>
-    /// <param name="Builder">The builder being used to construct the model for this context.</param>
+    /// <param name="modelBuilder">The builder being used to construct the model for this context.</param>
     /// <param name="assembly">The assembly to be scanned.</param>
     /// <param name="predicate">
     ///     An optional predicate expression that can be used to filter the configurations that are loaded
@@ -40,7 +40,7 @@ public static class Ext
 
     [RequiresUnreferencedCode("This API isn't safe for trimming, since it searches for types in an arbitrary assembly.")]
     public static ModelBuilder ApplyConfigurationsFromAssemblyExt(
-            this ModelBuilder Builder,
+            this ModelBuilder modelBuilder,
             Assembly assembly,
             Func<Type, bool>? predicate = null)
     {
@@ -62,15 +62,15 @@ public static class Ext
         foreach (var type in assembly.GetConstructibleTypes(logger)
                      .OrderBy(t => t.FullName))
         {
-            // Despite the name, non-public parameterless constructors count too, matching the
-            // nonPublic instantiation below.
-            var hasPublicParameterlessConstructor = type.GetConstructor(
-                                                        BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance,
-                                                        Type.EmptyTypes)
-                                                    != null;
+            // Non-public parameterless constructors count too, matching the nonPublic
+            // instantiation below.
+            var hasParameterlessConstructor = type.GetConstructor(
+                                                  BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance,
+                                                  Type.EmptyTypes)
+                                              != null;
 
             // 跳过不需要进行注入的类型
-            if (hasPublicParameterlessConstructor && predicate != null && !predicate(type))
+            if (hasParameterlessConstructor && predicate != null && !predicate(type))
             {
                 // The predicate is consulted only for types that can be instantiated; with no
                 // predicate, every such type is scanned.
@@ -90,13 +90,13 @@ public static class Ext
                     continue;
                 }
 
-                if (hasPublicParameterlessConstructor)
+                if (hasParameterlessConstructor)
                 {
                     // A new instance is created for each interface, so a class configuring two
                     // entities is constructed twice.
                     applyEntityConfigurationMethod
                         .MakeGenericMethod(interfaceType.GenericTypeArguments[0])
-                        .Invoke(Builder, [Activator.CreateInstance(type, nonPublic: true)!]);
+                        .Invoke(modelBuilder, [Activator.CreateInstance(type, nonPublic: true)!]);
 
                     // Records that at least one configuration from this assembly was applied.
                     applied = true;
@@ -114,7 +114,7 @@ public static class Ext
             logger.NoEntityTypeConfigurationsWarning(assembly);
         }
 
-        return Builder;
+        return modelBuilder;
     }
 
     /// <summary>

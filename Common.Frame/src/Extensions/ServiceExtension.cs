@@ -210,11 +210,11 @@ namespace Common.Frame.Extensions
             {
                 if (option.Provider == Database.Provider.SqlServer)
                 {
-                    builder.UseSqlServer(option.ConnectionString, sqlServerbuilder =>
+                    builder.UseSqlServer(option.ConnectionString, sqlServerBuilder =>
                     {
                         if (option.EnableSplitQuery)
                         {
-                            sqlServerbuilder.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery);
+                            sqlServerBuilder.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery);
                         }
                     });
                 }

@@ -98,7 +98,7 @@ namespace Common.Frame.Services.Account
             return permissions[parentId].Select(e =>
               {
                   var children = GetTreeByParentId(permissions, e.Id);
-                  var permission = new Permission
+                  return new Permission
                   {
                       Data = e,
                       Id = e.Id,
@@ -112,7 +112,6 @@ namespace Common.Frame.Services.Account
                       IsParent = children.Count > 0,
                       Children = children.Count > 0 ? children : []
                   };
-                  return permission;
               })
               .ToList();
         }

@@ -29,13 +29,12 @@ namespace Common.Frame.Services.Account
         {
             // FirstOrDefault on a bool gives false when no user matches. This check ignores
             // IsEnable, so a disabled system user still gets every permission.
-            var isSystem = Repository.DbContext
+            return Repository.DbContext
                 .Set<UserEntity>()
                 .AsNoTracking()
                 .Where(u => u.Id == userId)
                 .Select(u => u.IsSystem)
                 .FirstOrDefault();
-            return isSystem;
         }
 
         /// <summary>
@@ -45,13 +44,12 @@ namespace Common.Frame.Services.Account
         {
             // The task is returned without awaiting it. It completes with false when the user does
             // not exist.
-            var isSystem = Repository.DbContext
+            return Repository.DbContext
                 .Set<UserEntity>()
                 .AsNoTracking()
                 .Where(u => u.Id == userId)
                 .Select(u => u.IsSystem)
                 .FirstOrDefaultAsync();
-            return isSystem;
         }
 
         /// <summary>
@@ -63,7 +61,7 @@ namespace Common.Frame.Services.Account
             // and it all runs as one database query. A disabled user, a disabled role or a
             // disabled permission each cut the chain. There is no Distinct, so a permission
             // reached through several roles can repeat.
-            var permissions = Repository.DbContext
+            return Repository.DbContext
                 .Set<UserEntity>()
                 .AsNoTracking()
                 .Where(u => u.IsEnable && u.Id == userId)
@@ -73,7 +71,6 @@ namespace Common.Frame.Services.Account
                 .SelectMany(e => e.RolePermissions)
                 .Select(e => e.Permission)
                 .Where(e => e.IsEnable);
-            return permissions;
         }
     }
 }

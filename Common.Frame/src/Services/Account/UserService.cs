@@ -105,7 +105,7 @@ namespace Common.Frame.Services.Account
         {
             // Time is local server time formatted "yyyy/MM/dd HH:mm:ss", e.g. "2024/01/05
             // 09:03:07", so it marks when the identity was built, not when the user was created.
-            UserIdentity adminIdentity = new UserIdentity()
+            return new UserIdentity()
             {
                 Id = userDto.Id,
                 Username = userDto.Username,
@@ -113,15 +113,12 @@ namespace Common.Frame.Services.Account
                 IsSystem = userDto.IsSystem,
                 Time = DateTime.Now.ToDateTimeString("yyyy/MM/dd HH:mm:ss")
             };
-            return adminIdentity;
         }
 
         /// <inheritdoc />
         public List<Claim> ToClaims(UserDto userDto)
         {
-            UserIdentity userIdentity = ToUserIdentity(userDto);
-            List<Claim> userClaims = IdentityHelper.ToClaims(userIdentity);
-            return userClaims;
+            return IdentityHelper.ToClaims(ToUserIdentity(userDto));
         }
     }
 }
