@@ -585,8 +585,8 @@ namespace Common.Net.Com
             }
             try
             {
-                var readbuffer = new byte[ReadBufferSize];
-                var buffer = ReadAvailable(readbuffer);
+                var readBuffer = new byte[ReadBufferSize];
+                var buffer = ReadAvailable(readBuffer);
 
                 if (buffer == null)
                 {

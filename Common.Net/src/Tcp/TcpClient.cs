@@ -20,7 +20,7 @@ namespace Common.Net.Tcp
         private readonly SemaphoreSlim _sendGate = new(1, 1);
         private int _connectionState;
         private int _disposed;
-        private Socket? _listener;
+        private Socket? _receivingSocket;
 
         public Guid Id { get; } = Guid.NewGuid();
         public AddressFamily AddressFamily { get; set; } = AddressFamily.InterNetwork;
@@ -205,9 +205,9 @@ namespace Common.Net.Tcp
             using (_receiveGate.EnterScope())
             {
                 var socket = Client;
-                if (socket is null || !IsConnected || ReferenceEquals(_listener, socket))
+                if (socket is null || !IsConnected || ReferenceEquals(_receivingSocket, socket))
                     return Task.CompletedTask;
-                _listener = socket;
+                _receivingSocket = socket;
                 return Task.Run(() => ReceiveLoopAsync(socket));
             }
         }
@@ -235,8 +235,8 @@ namespace Common.Net.Tcp
             {
                 Disconnect(socket);
                 using (_receiveGate.EnterScope())
-                    if (ReferenceEquals(_listener, socket))
-                        _listener = null;
+                    if (ReferenceEquals(_receivingSocket, socket))
+                        _receivingSocket = null;
             }
         }
 

@@ -20,7 +20,7 @@ namespace Common.Net.Udp
 		private readonly SemaphoreSlim _sendGate = new(1, 1);
 		private int _connectionState;
 		private int _disposed;
-		private Socket? _listener;
+		private Socket? _receivingSocket;
 
 		int _receiveBufferSize = 8 << 10;
 
@@ -338,10 +338,10 @@ namespace Common.Net.Udp
 
 				// Only one receive loop runs per socket; calling again for the socket already
 				// being listened on does nothing.
-				if (!this.IsConnected || ReferenceEquals(this._listener, socket))
+				if (!this.IsConnected || ReferenceEquals(this._receivingSocket, socket))
 					return Task.CompletedTask;
 
-				this._listener = socket;
+				this._receivingSocket = socket;
 				return Task.Run(() => this.ReceiveLoopAsync(socket));
 			}
 		}
@@ -356,13 +356,11 @@ namespace Common.Net.Udp
 
 				while (this.IsCurrent(socket))
 				{
-					byte[] stagedBuffer = receiveBuffer;
-
 					int receivedLength = await socket
 						.ReceiveAsync(receiveBuffer.AsMemory(), this.ReceiveTimeout)
 						.ConfigureAwait(false);
 
-					byte[]? received = CreateReceived(stagedBuffer, receivedLength);
+					byte[]? received = CreateReceived(receiveBuffer, receivedLength);
 
 					// Data that arrives after the socket was replaced or closed is dropped without
 					// raising Received.
@@ -381,8 +379,8 @@ namespace Common.Net.Udp
 				this.Disconnect(socket);
 
 				using (this._receiveGate.EnterScope())
-					if (ReferenceEquals(this._listener, socket))
-						this._listener = null;
+					if (ReferenceEquals(this._receivingSocket, socket))
+						this._receivingSocket = null;
 			}
 		}
 
@@ -427,13 +425,11 @@ namespace Common.Net.Udp
 			try
 			{
 				var receiveBuffer = new byte[this.ReceiveBufferSize];
-				byte[] stagedBuffer = receiveBuffer;
-
 				int receivedLength = await socket
 					.ReceiveAsync(receiveBuffer.AsMemory(), this.ReceiveTimeout)
 					.ConfigureAwait(false);
 
-				var received = CreateReceived(stagedBuffer, receivedLength);
+				var received = CreateReceived(receiveBuffer, receivedLength);
 
 				if (received is null || !this.IsCurrent(socket))
 					return null;

@@ -209,13 +209,13 @@ namespace Common.Net.Utility
 			while (newSize < need)
 				newSize = checked(newSize * 2);
 
-			var nb = new byte[newSize];
+			var newBuffer = new byte[newSize];
 			rem = this._length - this._offset;
 
 			if (rem > 0)
-				this._buffer.AsSpan(this._offset, rem).CopyTo(nb);
+				this._buffer.AsSpan(this._offset, rem).CopyTo(newBuffer);
 
-			this._buffer = nb;
+			this._buffer = newBuffer;
 			this._length = rem;
 			this._offset = 0;
 		}
@@ -468,12 +468,12 @@ namespace Common.Net.Utility
 
 			if (remaining > this._initialBufferSize) return;
 
-			var nb = new byte[this._initialBufferSize];
+			var newBuffer = new byte[this._initialBufferSize];
 
 			if (remaining > 0)
-				this._buffer.AsSpan(0, remaining).CopyTo(nb);
+				this._buffer.AsSpan(0, remaining).CopyTo(newBuffer);
 
-			this._buffer = nb;
+			this._buffer = newBuffer;
 		}
 
 		#endregion
