@@ -60,9 +60,8 @@ internal sealed class MapContext(MapOptions? options = null)
 
     public bool Enter()
     {
-        // The default limit is 32 levels. Each successful Enter must be paired with one Exit, or
-        // Depth drifts.
-        if (Depth >= (Options?.MaxDepth ?? 32))
+        // Each successful Enter must be paired with one Exit, or Depth drifts.
+        if (Depth >= (Options?.MaxDepth ?? MapOptions.DefaultMaxDepth))
             return false;
 
         Depth++;

@@ -331,7 +331,7 @@ internal sealed class Projector(Engine engine)
     {
         // Returning default instead of recursing stops cycles and deep graphs. The default depth
         // is 8 levels.
-        if (!scope.Enter(source.Type, targetType, options?.ProjectionDepth ?? 8)) return Expression.Default(targetType);
+        if (!scope.Enter(source.Type, targetType, options?.ProjectionDepth ?? MapOptions.DefaultProjectionDepth)) return Expression.Default(targetType);
         try
         {
             var body = BuildBody(source, targetType, inMemory, options, scope, members);

@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using System.Linq.Expressions;
-
 namespace Common.Mapping;
 
 /// <summary>
