@@ -57,20 +57,18 @@ public class Repository<TDbContext, TEntity>(TDbContext dbContext) : IRepository
 	public IQueryable<TEntity> SetAsTracking => Set.AsTracking();
 	public IQueryable<TEntity> SetAsNoTracking => Set.AsNoTracking();
 
-	private readonly record struct PropertySetter(string PropertyName, Action<TEntity, object?> Setter, object? Value)
-		: IEquatable<PropertySetter>;
+	private readonly record struct PropertySetter(string PropertyName, Action<TEntity, object?> Setter, object? Value);
 
-	private readonly record struct PropertyAccessor(Action<TEntity, object?> Setter, Type PropertyType)
-		: IEquatable<PropertyAccessor>;
+	private readonly record struct PropertyAccessor(Action<TEntity, object?> Setter, Type PropertyType);
 
 	private readonly record struct ExecuteUpdateSetter(
 		LambdaExpression PropertyExpression,
 		Type PropertyType,
-		object? Value) : IEquatable<ExecuteUpdateSetter>;
+		object? Value);
 
 	private readonly record struct ExecuteUpdateProperty(
 		LambdaExpression PropertyExpression,
-		Type PropertyType) : IEquatable<ExecuteUpdateProperty>;
+		Type PropertyType);
 
 	/// <summary>
 	/// Picks the SetProperty overload that takes a property expression and a plain value (two
@@ -99,7 +97,7 @@ public class Repository<TDbContext, TEntity>(TDbContext dbContext) : IRepository
 			}
 		}
 
-		throw new InvalidOperationException($"SetProperty overload for constant values was not found.");
+		throw new InvalidOperationException("SetProperty overload for constant values was not found.");
 	}
 
 	/// <summary>
@@ -139,9 +137,9 @@ public class Repository<TDbContext, TEntity>(TDbContext dbContext) : IRepository
 				continue;
 			}
 
-			var propertyValue = accessor.Value;
-			var value = Build.EnsureValueAssignable(property.Value, propertyValue.PropertyType);
-			setters.Add(new PropertySetter(property.Key, propertyValue.Setter, value));
+			var propertyAccessor = accessor.Value;
+			var value = Build.EnsureValueAssignable(property.Value, propertyAccessor.PropertyType);
+			setters.Add(new PropertySetter(property.Key, propertyAccessor.Setter, value));
 		}
 
 		return setters;
