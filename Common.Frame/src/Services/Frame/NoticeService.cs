@@ -1,4 +1,5 @@
 using Common.EntityFramework.Extensions;
+using Common.Frame.Consts.Frame;
 using Common.Frame.Contexts;
 using Common.Frame.Dtos.Frame;
 using Common.Frame.Entities.Frame;
@@ -57,7 +58,7 @@ public class NoticeService : AuditService<FrameContext, NoticeEntity, NoticeDto>
         // Each row becomes one DTO, so paging counts reader rows.
         return await this.Repository.Set()
             .AsNoTracking()
-            .Where(e => e.State == "Published")
+            .Where(e => e.State == NoticeConst.State.Published)
             .SelectMany(e => e.UserNotices)
             .Where(e => e.UserId == userId)
             .ProjectTo<NoticeDto>(ConfigureUserNoticeMapper)
@@ -77,7 +78,7 @@ public class NoticeService : AuditService<FrameContext, NoticeEntity, NoticeDto>
         // read.
         return await this.Repository.Set()
             .AsNoTracking()
-            .Where(e => e.State == "Published")
+            .Where(e => e.State == NoticeConst.State.Published)
             .SelectMany(e => e.UserNotices)
             .Where(e => e.UserId == userId && !e.IsRead)
             .ProjectTo<NoticeDto>(ConfigureUserNoticeMapper)
@@ -117,7 +118,7 @@ public class NoticeService : AuditService<FrameContext, NoticeEntity, NoticeDto>
             // requested notice would look published.
             var publishedIds = (await this.Repository.Set()
                     .AsNoTracking()
-                    .Where(e => keySet.Contains(e.Id) && e.State == "Published")
+                    .Where(e => keySet.Contains(e.Id) && e.State == NoticeConst.State.Published)
                     .Select(e => e.Id)
                     .ToArrayAsync()
                     .ConfigureAwait(false))
@@ -132,7 +133,7 @@ public class NoticeService : AuditService<FrameContext, NoticeEntity, NoticeDto>
                 .Set<NoticeEntity>()
                 .Where(e => keySet.Contains(e.Id) && !publishedIds.Contains(e.Id))
                 .ExecuteUpdateAsync(s => s
-                    .SetProperty(b => b.State, "Published")
+                    .SetProperty(b => b.State, NoticeConst.State.Published)
                     .SetProperty(b => b.PublishTime, now))
                 .ConfigureAwait(false);
 
@@ -146,11 +147,11 @@ public class NoticeService : AuditService<FrameContext, NoticeEntity, NoticeDto>
                 .ToListAsync()
                 .ConfigureAwait(false);
 
-            foreach (var notice in noticeUsers)
+            foreach (var (noticeId, target, targetUsers, readerIds) in noticeUsers)
             {
                 // Notices whose Target is exactly "All" get no per-reader rows here, so the
                 // receive queries, which go through UserNotices, never list them.
-                if (notice.Item2 == "All")
+                if (target == NoticeConst.Target.All)
                 {
                     continue;
                 }
@@ -158,9 +159,9 @@ public class NoticeService : AuditService<FrameContext, NoticeEntity, NoticeDto>
                 // Except is a set difference, so it drops both readers who already have a row and
                 // duplicate ids. For example, TargetUsers ["a","b","a"] with existing reader "b"
                 // yields only "a".
-                var userNotices = (notice.Item3 ?? [])
-                    .Except(notice.Item4)
-                    .Select(id => new UserNoticeEntity { NoticeId = notice.Item1, UserId = id });
+                var userNotices = (targetUsers ?? [])
+                    .Except(readerIds)
+                    .Select(id => new UserNoticeEntity { NoticeId = noticeId, UserId = id });
 
                 // The new rows are only added to the context and are not written until the context
                 // saves.
@@ -192,7 +193,7 @@ public class NoticeService : AuditService<FrameContext, NoticeEntity, NoticeDto>
                 .Set<NoticeEntity>()
                 .Where(e => keySet.Contains(e.Id))
                 .ExecuteUpdateAsync(s => s
-                    .SetProperty(b => b.State, "Revoked")
+                    .SetProperty(b => b.State, NoticeConst.State.Revoked)
                     .SetProperty(b => b.RevokeTime, now))
                 .ConfigureAwait(false);
         }).ConfigureAwait(false);
