@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Common.EntityFramework.Extensions;
+using Common.EntityFramework.Services.Interfaces;
 using Common.Frame.Contexts;
 using Common.Frame.Dtos.Account;
 using Common.Frame.Entities.Account;
@@ -21,7 +22,7 @@ public class RoleService : AuditService<FrameContext, RoleEntity, RoleDto>, IRol
 {
     public RoleService
     (
-        Common.EntityFramework.Services.Interfaces.IRepository<FrameContext, RoleEntity> repository,
+        IRepository<FrameContext, RoleEntity> repository,
         IValidator<RoleDto> validator
     ) : base(repository, validator)
     {

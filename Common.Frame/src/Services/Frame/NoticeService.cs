@@ -1,4 +1,5 @@
 using Common.EntityFramework.Extensions;
+using Common.EntityFramework.Services.Interfaces;
 using Common.Frame.Consts.Frame;
 using Common.Frame.Contexts;
 using Common.Frame.Dtos.Frame;
@@ -23,7 +24,7 @@ public class NoticeService : AuditService<FrameContext, NoticeEntity, NoticeDto>
     /// </summary>
     /// <param name="repository">依赖注入的仓储.</param>
     /// <param name="validator">NoticeDto 的校验器.</param>
-    public NoticeService(Common.EntityFramework.Services.Interfaces.IRepository<FrameContext, NoticeEntity> repository, IValidator<NoticeDto> validator)
+    public NoticeService(IRepository<FrameContext, NoticeEntity> repository, IValidator<NoticeDto> validator)
         : base(repository, validator)
     {
     }
