@@ -116,11 +116,11 @@ namespace Common.Frame.Services.Account
         {
             // An ILookup returns an empty sequence for a missing key, so leaf departments end the
             // recursion here without a null check.
-            foreach (OrgDto o in orgs[parentId])
+            foreach (OrgDto child in orgs[parentId])
             {
-                foreach (string q in GetChildrenIdsByParentId(orgs, o.Id))
+                foreach (string childId in GetChildrenIdsByParentId(orgs, child.Id))
                 {
-                    yield return q;
+                    yield return childId;
                 }
             }
             // The starting id is yielded after all its descendants, so every requested id appears
